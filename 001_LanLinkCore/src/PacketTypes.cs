@@ -8,5 +8,6 @@ public static class PacketTypes
     /// </summary>
     public static bool IsAppData(PacketType type) =>
         type is PacketType.Chat or PacketType.Clipboard or PacketType.Screen or PacketType.Input
-            or PacketType.FileMeta or PacketType.FileChunk;
+            or PacketType.FileOffer or PacketType.FileChunk or PacketType.FileAck or PacketType.FileDone
+            or PacketType.FileCancel;
 }

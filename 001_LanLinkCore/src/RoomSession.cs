@@ -268,7 +268,7 @@ public sealed class RoomSession : IDisposable
         var inner = new byte[frame.Length - 5];
         Buffer.BlockCopy(frame, 5, inner, 0, inner.Length);
         var packet = LanProtocol.Parse(inner);
-        if (packet != null) peer.HandlePacket(packet, null, relay: true);
+        if (packet != null) peer.HandlePacket(packet, null, viaRelay: true);
     }
 
     public async Task CreateRoomAsync(string name, string password, int maxPlayers, int gamePort, string? requestedRoomId = null)
