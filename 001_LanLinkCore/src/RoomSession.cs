@@ -462,8 +462,8 @@ public sealed class RoomSession : IDisposable
 
         _discovery?.Dispose();
         _discovery = null;
-        _tun?.Dispose();
-        _tun = null;
+        // room.closed 的清理可能与 Dispose/LeaveAsync 同时进行：只让一方关闭网卡，避免重复释放 Wintun 会话。
+        Interlocked.Exchange(ref _tun, null)?.Dispose();
         _udp?.Dispose();
         _udp = null;
 
