@@ -199,7 +199,8 @@ public sealed class SecureChannel : IDisposable
         var nonce = CryptoUtil.RandomBytes(12);
         var tag = new byte[16];
         var cipher = new byte[plaintext.Length];
-        _encryptor.Encrypt(nonce, plaintext, cipher, tag, Aad(src, dst, seq));
+        // AesGcm is not thread-safe, and pings, data, file chunks and acks are encrypted from several threads.
+        lock (_encryptor) _encryptor.Encrypt(nonce, plaintext, cipher, tag, Aad(src, dst, seq));
         return (nonce, tag, cipher);
     }
 
@@ -213,7 +214,7 @@ public sealed class SecureChannel : IDisposable
         try
         {
             var plain = new byte[cipher.Length];
-            _decryptor.Decrypt(nonce, cipher, tag, plain, Aad(src, dst, seq));
+            lock (_decryptor) _decryptor.Decrypt(nonce, cipher, tag, plain, Aad(src, dst, seq));
             return plain;
         }
         catch (CryptographicException)

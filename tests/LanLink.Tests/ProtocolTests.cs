@@ -126,6 +126,33 @@ public class ProtocolTests
     }
 
     [Fact]
+    public void SecureChannel_EncryptsFromManyThreadsAtOnce()
+    {
+        var secret = new byte[32];
+        using var a = new SecureChannel();
+        using var b = new SecureChannel();
+        a.Establish(b.PublicKeyRaw, secret, 1, 2);
+        b.Establish(a.PublicKeyRaw, secret, 2, 1);
+        int failures = 0;
+        var threads = Enumerable.Range(0, 3).Select(t => new Thread(() =>
+        {
+            for (int i = 1; i <= 5000; i++)
+            {
+                var plain = new byte[(i + t) % 2 == 0 ? 0 : 1400]; // pings beside file chunks
+                try
+                {
+                    var (nonce, tag, cipher) = a.Encrypt(plain, 1, 2, (uint)i);
+                    if (b.Decrypt(nonce, tag, cipher, 1, 2, (uint)i) is null) Interlocked.Increment(ref failures);
+                }
+                catch (System.Security.Cryptography.CryptographicException) { Interlocked.Increment(ref failures); }
+            }
+        })).ToList();
+        threads.ForEach(t => t.Start());
+        threads.ForEach(t => t.Join());
+        Assert.Equal(0, failures);
+    }
+
+    [Fact]
     public void NatAnalyzer_BuildCandidatesPrioritisesDedupesPredictsAndCaps()
     {
         var t0 = DateTime.UtcNow;
