@@ -41,16 +41,16 @@ public sealed class TransferRow : INotifyPropertyChanged
         StatusText = update.Status switch
         {
             TransferStatus.Preparing => "准备中",
-            TransferStatus.WaitingPeer => "等待对方",
-            TransferStatus.Receiving => "传输中",
+            TransferStatus.Waiting => "等待对方",
+            TransferStatus.Active => "传输中",
             TransferStatus.Completed => "已完成",
             TransferStatus.Failed => "失败",
             TransferStatus.Canceled => "已取消",
             _ => ""
         };
-        // Speed shows only while receiving with a positive rate; Completed shows the word "完成" and
+        // Speed shows only while transferring with a positive rate; Completed shows the word "完成" and
         // every other status is blank.
-        SpeedText = update.Status == TransferStatus.Receiving && update.BytesPerSecond > 0
+        SpeedText = update.Status == TransferStatus.Active && update.BytesPerSecond > 0
             ? FormatSpeed(update.BytesPerSecond)
             : update.Status == TransferStatus.Completed ? "完成" : "";
         StatusForeground = update.Status == TransferStatus.Failed ? FailFg : update.Status == TransferStatus.Completed ? DoneFg : NormalFg;
