@@ -28,6 +28,15 @@ public class ConfigLogStunTests
     }
 
     [Fact]
+    public void DeviceIdentity_IsStoredAndStable()
+    {
+        var id = DeviceIdentity.Id;
+        Assert.True(id.Length >= 16);
+        Assert.Equal(id, File.ReadAllText(Path.Combine(TestEnvironment.ConfigHome, "LanLink", "device.id")));
+        Assert.Equal(id, DeviceIdentity.Id);
+    }
+
+    [Fact]
     public void Log_KeepsFiveNewestAndWritesTodaysFile()
     {
         var dir = Path.Combine(TestEnvironment.ConfigHome, "LanLink", "logs");

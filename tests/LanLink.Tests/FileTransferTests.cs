@@ -77,9 +77,9 @@ public class FileTransferTests
         sender.Updated += sent.Enqueue;
         receiver.Updated += received.Enqueue;
 
-        var id = sender.SendFile(guest.MyPeerId, RandomFile(TempDir(), "big.bin", 64 * 1024 * 1024));
-        await Rooms.UntilAsync(() => received.Any(u => u.Id == id && u.Status == TransferStatus.Active && u.Bytes > 0), 30000);
-        sender.Cancel(id);
+        // Cancelled from the sender's first progress report, while most of the file is still to come.
+        sender.Updated += u => { if (u.Status == TransferStatus.Active && u.Bytes > 0) sender.Cancel(u.Id); };
+        var id = sender.SendFile(guest.MyPeerId, RandomFile(TempDir(), "big.bin", 16 * 1024 * 1024));
         Assert.Equal(TransferStatus.Canceled, (await FinalAsync(sent, id)).Status);
         var end = await FinalAsync(received, id);
         Assert.Equal(TransferStatus.Canceled, end.Status);

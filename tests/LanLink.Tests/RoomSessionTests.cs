@@ -18,6 +18,9 @@ public class RoomSessionTests
         Assert.Equal("房主", room.Host);
         Assert.Equal(host.RoomSaltB64, room.Salt);
 
+        int membersChanged = 0, peerChanged = 0;
+        host.MembersChanged += () => membersChanged++;
+        host.PeerChanged += _ => peerChanged++;
         await guest.JoinRoomAsync(room, "secret");
         Assert.Equal(SessionState.InRoom, guest.State);
         Assert.Equal(25565, guest.GamePort);
@@ -34,6 +37,7 @@ public class RoomSessionTests
         var own = UdpTransport.LocalIPv4Addresses(false).Select(a => a.ToString()).ToList();
         await Rooms.UntilAsync(() => host.Peers.Count == 1 && guest.Peers.Count == 1
             && host.Peers[0].Path == PathKind.P2P && guest.Peers[0].Path == PathKind.P2P);
+        Assert.True(membersChanged > 0 && peerChanged > 0);
         var stats = host.GetPeerStats(guest.MyPeerId);
         Assert.Equal(PathKind.P2P, stats.Path);
         Assert.True(stats.SecureReady);
