@@ -46,7 +46,7 @@ public class RoomSessionTests
     }
 
     [Fact]
-    public async Task ForceRelay_PeersMeetThroughServerRelay()
+    public async Task ForceRelay_PeersMeetThroughServerRelayAndFilesAreRefused()
     {
         await using var server = await Rooms.StartServerAsync();
         using var host = Rooms.Session(server, "房主", forceRelay: true);
@@ -55,6 +55,11 @@ public class RoomSessionTests
         await Rooms.UntilAsync(() => host.Peers[0].RttMs > 0 && guest.Peers[0].RttMs > 0);
         Assert.True(host.Peers[0].SecureReady);
         Assert.Equal("", host.Peers[0].DirectEndpoint);
+
+        // Files go over the direct path only, never through the server.
+        using var files = new FileTransferService(host, FileTransferTests.TempDir());
+        var ex = Assert.Throws<InvalidOperationException>(() => files.SendFile(guest.MyPeerId, FileTransferTests.RandomFile(FileTransferTests.TempDir(), "a.txt", 10)));
+        Assert.Equal("对方还没有建立 P2P 直连，文件不会经服务器转发", ex.Message);
     }
 
     [Fact]
