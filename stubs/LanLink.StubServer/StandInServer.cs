@@ -133,7 +133,7 @@ public sealed class StandInServer : IAsyncDisposable
     private static int Int(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : 0;
 
-    private Task ErrorAsync(Client c, string code, string message) => SendAsync(c, new { t = "error", code, message });
+    private static object Error(string code, string message) => new { t = "error", code, message };
 
     private async Task HandleAsync(Client me, JsonElement msg)
     {
@@ -157,7 +157,7 @@ public sealed class StandInServer : IAsyncDisposable
                 lock (_gate)
                 {
                     var id = Str(msg, "roomId");
-                    if (id.Length > 0 && _rooms.ContainsKey(id)) { sends.Add((me, new { t = "error", code = "room-taken", message = "房号已被占用，请换一个" })); break; }
+                    if (id.Length > 0 && _rooms.ContainsKey(id)) { sends.Add((me, Error("room-taken", "房号已被占用，请换一个"))); break; }
                     while (id.Length == 0 || _rooms.ContainsKey(id)) id = RandomNumberGenerator.GetString("ABCDEFGHJKLMNPQRSTUVWXYZ23456789", 6);
                     var room = new Room
                     {
@@ -177,11 +177,11 @@ public sealed class StandInServer : IAsyncDisposable
                 await LeaveAsync(me);
                 lock (_gate)
                 {
-                    if (!_rooms.TryGetValue(Str(msg, "roomId").ToUpperInvariant(), out var room)) { sends.Add((me, new { t = "error", code = "room-not-found", message = "房间不存在或已解散" })); break; }
-                    if (room.Members.Count >= room.Max) { sends.Add((me, new { t = "error", code = "room-full", message = "房间已满" })); break; }
-                    if (!ProofMatches(Str(msg, "proof"), room.Verifier)) { sends.Add((me, new { t = "error", code = "bad-password", message = "房间密码错误" })); break; }
+                    if (!_rooms.TryGetValue(Str(msg, "roomId").ToUpperInvariant(), out var room)) { sends.Add((me, Error("room-not-found", "房间不存在或已解散"))); break; }
+                    if (room.Members.Count >= room.Max) { sends.Add((me, Error("room-full", "房间已满"))); break; }
+                    if (!ProofMatches(Str(msg, "proof"), room.Verifier)) { sends.Add((me, Error("bad-password", "房间密码错误"))); break; }
                     var ip = Enumerable.Range(2, 253).Select(i => "10.88.0." + i).FirstOrDefault(a => room.Members.All(m => m.VirtualIp != a));
-                    if (ip is null) { sends.Add((me, new { t = "error", code = "room-full", message = "房间已满" })); break; }
+                    if (ip is null) { sends.Add((me, Error("room-full", "房间已满"))); break; }
                     Enter(me, room, ip);
                     foreach (var other in room.Members.Where(m => m != me)) sends.Add((other, new { t = "room.member", action = "join", member = me.Member }));
                     sends.Add((me, new { t = "room.joined", room = room.Info, self = new { virtualIp = ip }, members = room.Members.Select(m => m.Member).ToList() }));
