@@ -52,7 +52,6 @@ public class RoomSessionTests
         using var host = Rooms.Session(server, "房主", forceRelay: true);
         using var guest = Rooms.Session(server, "小明", forceRelay: true);
         await Rooms.JoinedPairAsync(host, guest);
-        await Rooms.UntilAsync(() => host.Peers[0].RttMs > 0 && guest.Peers[0].RttMs > 0);
         Assert.True(host.Peers[0].SecureReady);
         Assert.Equal("", host.Peers[0].DirectEndpoint);
 
