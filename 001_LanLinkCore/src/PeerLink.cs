@@ -622,9 +622,9 @@ public sealed class PeerLink : IDisposable
     private void HandleEncrypted(LanPacket packet, IPEndPoint? from, bool viaRelay, PacketType type)
     {
         if (!_crypto.IsReady) return;
-        if (!AcceptSequence(packet.Seq)) return;
         var plain = _crypto.Decrypt(packet.Nonce, packet.Tag, packet.Payload, packet.SrcPeerId, packet.DstPeerId, packet.Seq);
         if (plain is null) return;
+        if (!AcceptSequence(packet.Seq)) return;
         if (viaRelay) return;
         if (from is null) return;
         // 加密载荷不能当作允许切换对端端点的证明。
@@ -657,9 +657,9 @@ public sealed class PeerLink : IDisposable
     private byte[]? DecryptPayload(LanPacket packet)
     {
         if (!_crypto.IsReady) return null;
-        if (!AcceptSequence(packet.Seq)) return null;
         var plain = _crypto.Decrypt(packet.Nonce, packet.Tag, packet.Payload, packet.SrcPeerId, packet.DstPeerId, packet.Seq);
         if (plain is null) return null;
+        if (!AcceptSequence(packet.Seq)) return null;
         return plain;
     }
 

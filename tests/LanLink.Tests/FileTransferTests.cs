@@ -1,4 +1,6 @@
 using System.Collections.Concurrent;
+using System.Net;
+using System.Net.Sockets;
 using LanLink.StubServer;
 
 namespace LanLink.Tests;
@@ -63,6 +65,11 @@ public class FileTransferTests
     public async Task SendFile_ArrivesVerifiedAndSameNameGetsNumbered()
     {
         await using var p = await Pair.StartAsync();
+        // A corrupted ping and offer with far-ahead sequence numbers must not move the receiver's replay window.
+        using (var stray = new UdpClient())
+            foreach (var type in new[] { PacketType.Ping, PacketType.FileOffer })
+                stray.Send(LanProtocol.Build(type, p.Host.MyPeerId, p.Guest.MyPeerId, uint.MaxValue - 1, new byte[12], new byte[16], new byte[32]), new IPEndPoint(IPAddress.Loopback, p.Guest.LocalUdpPort));
+        await Task.Delay(200);
         var src = TempDir();
         var path = RandomFile(src, "存档.zip", 300_001);
         var id = p.Sender.SendFile(p.Guest.MyPeerId, path);
