@@ -26,8 +26,9 @@ public sealed class SignalingClient : IDisposable
 
     public async Task ConnectAsync(TimeSpan timeout)
     {
-        // A reconnect replaces the old socket; the previous receive and heartbeat loops observe
-        // the disposed socket and exit through their catch paths.
+        // A reconnect replaces the old socket; cancelling the previous token ends the old receive
+        // and heartbeat loops without reporting a closure.
+        _cts?.Cancel();
         _ws?.Dispose();
         _ws = new ClientWebSocket();
         _ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(20);

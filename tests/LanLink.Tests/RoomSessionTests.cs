@@ -118,6 +118,20 @@ public class RoomSessionTests
     }
 
     [Fact]
+    public async Task SignalingClient_ReconnectEndsTheOldLoopsWithoutReportingClosure()
+    {
+        await using var server = await Rooms.StartServerAsync();
+        using var client = new SignalingClient(server.WsUrl);
+        var closed = new List<string>();
+        client.Closed += closed.Add;
+        await client.ConnectAsync(TimeSpan.FromSeconds(5));
+        await client.ConnectAsync(TimeSpan.FromSeconds(5));
+        await Task.Delay(300);
+        Assert.Empty(closed);
+        Assert.True(client.IsConnected);
+    }
+
+    [Fact]
     public async Task StunClient_StandInReportsTheTransportsOwnEndpoint()
     {
         await using var server = await Rooms.StartServerAsync();
