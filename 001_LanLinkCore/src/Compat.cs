@@ -61,6 +61,7 @@ public static class Log
                 if (_writer == null || _writerDate != today)
                 {
                     _writer?.Dispose();
+                    _writer = null;
                     _writerDate = today;
                     // Append mode with FileShare.Read lets other readers tail the file while it is
                     // open; AutoFlush keeps lines on disk if the process dies.

@@ -108,9 +108,10 @@ public sealed class DiscoveryBridge : IDisposable
     private bool TryBind()
     {
         // 绑定 0.0.0.0，让发给本机任何本地/子网广播或组播的包都能到达。
+        Socket? k = null;
         try
         {
-            var k = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            k = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             k.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             k.Bind(new IPEndPoint(IPAddress.Any, DiscoveryPort));
             // 顺带加入 224.0.2.60 组播，加失败也不影响。
@@ -132,6 +133,7 @@ public sealed class DiscoveryBridge : IDisposable
         }
         catch (SocketException e)
         {
+            k?.Dispose();
             if ((DateTime.Now - _lastWarning).TotalSeconds > 20)
             {
                 _lastWarning = DateTime.Now;

@@ -730,6 +730,7 @@ public sealed class FileTransferService : IDisposable
             try
             {
                 var actual = state.Hasher.GetHashAndReset();
+                state.Hasher.Dispose();
                 // The hash is compared with CryptoUtil.FixedEquals against the value carried in
                 // the offer. On mismatch the part file is deleted and the sender gets status 2.
                 if (!CryptoUtil.FixedEquals(actual, state.Hash))

@@ -36,6 +36,7 @@ public sealed class PeerLink : IDisposable
     private int _windowRecv;
     private double _loss;
     private DateTime _lastNotify = DateTime.MinValue;
+    private bool _notifyPending;
     private DateTime _lastDiscoveryAt = DateTime.MinValue;
     private bool _disposed;
 
@@ -137,6 +138,7 @@ public sealed class PeerLink : IDisposable
     public void Tick(DateTime now)
     {
         if (_disposed) return;
+        if (_notifyPending) NotifyChanged();
         if (now - _lastHelloSent > TimeSpan.FromMilliseconds(_crypto.IsReady ? 3000 : 500))
             SendHello();
         var pingInterval = Path == PathKind.P2P ? 800 : Path == PathKind.Relay ? 2000 : 300;
@@ -229,7 +231,9 @@ public sealed class PeerLink : IDisposable
     private void NotifyChanged()
     {
         var now = DateTime.UtcNow;
-        if ((now - _lastNotify).TotalMilliseconds < 500) return;
+        // A change inside the 500 ms throttle is sent later from Tick.
+        if ((now - _lastNotify).TotalMilliseconds < 500) { _notifyPending = true; return; }
+        _notifyPending = false;
         _lastNotify = now;
         try { Changed?.Invoke(this); } catch { }
     }

@@ -775,7 +775,7 @@ public sealed class RoomSession : IDisposable
 
     private void OnTunPacket(byte[] packet)
     {
-        PacketsSentToPeers++;
+        Interlocked.Increment(ref PacketsSentToPeers);
         var header = Ipv4Packet.Parse(packet);
         if (header is null) return;
         if (header.Destination.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) return;
@@ -839,7 +839,7 @@ public sealed class RoomSession : IDisposable
     {
         if (!_peers.TryGetValue(peerId, out var peer)) return;
         peer.SendData(ipPacket);
-        PacketsSentToPeers++;
+        Interlocked.Increment(ref PacketsSentToPeers);
     }
 
     public bool InjectToTun(byte[] ipPacket)

@@ -84,6 +84,7 @@ public sealed class SignalingClient : IDisposable
             {
                 using var ms = new System.IO.MemoryStream();
                 WebSocketReceiveResult result;
+                var tooLarge = false;
                 do
                 {
                     result = await ws.ReceiveAsync(new ArraySegment<byte>(buffer), token).ConfigureAwait(false);
@@ -92,8 +93,11 @@ public sealed class SignalingClient : IDisposable
                         Closed?.Invoke("服务器关闭了连接");
                         return;
                     }
-                    ms.Write(buffer, 0, result.Count);
-                } while (!result.EndOfMessage && ms.Length <= 64 * 1024);
+                    // Past 64 KB the rest of the message is read and dropped with it.
+                    if (ms.Length > 64 * 1024) tooLarge = true;
+                    else ms.Write(buffer, 0, result.Count);
+                } while (!result.EndOfMessage);
+                if (tooLarge) continue;
 
                 if (result.MessageType == System.Net.WebSockets.WebSocketMessageType.Text)
                 {
@@ -104,9 +108,9 @@ public sealed class SignalingClient : IDisposable
                         // Clone detaches the element from the document, which is disposed at the
                         // end of this block, so handlers may keep Root.
                         var root = doc.RootElement.Clone();
-                        // A missing "t" property or a null value yields an empty Type rather than
-                        // an error.
-                        var type = root.TryGetProperty("t", out var t) ? t.GetString() ?? "" : "";
+                        // A missing or non-string "t" property, or a root that is not an object,
+                        // yields an empty Type rather than an error.
+                        var type = root.ValueKind == JsonValueKind.Object && root.TryGetProperty("t", out var t) && t.ValueKind == JsonValueKind.String ? t.GetString()! : "";
                         MessageReceived?.Invoke(new SigMessage { Type = type, Root = root });
                     }
                     catch (JsonException ex)
