@@ -81,7 +81,7 @@ public sealed class FileTransferService : IDisposable
         // 3% loss gives 48, then 24.
         var stats = _session.GetPeerStats(peerId);
         bool continentLike = stats.RttMs > 80;
-        state.WindowChunks = continentLike ? 48 : (stats.RttMs > 25 ? 48 : 64);
+        state.WindowChunks = continentLike ? 48 : (stats.RttMs > 25 ? 48 : InitialWindowChunks);
         if (stats.LossPercent > 2) state.WindowChunks = Math.Max(24, state.WindowChunks / 2);
         lock (_lock) _outgoing[id] = state;
         Raise(state, TransferStatus.Preparing, 0, "正在校验文件");

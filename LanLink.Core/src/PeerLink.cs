@@ -13,7 +13,7 @@ public sealed class PeerLink : IDisposable
     private readonly List<Candidate> _candidates = [];
     private readonly Dictionary<uint, (DateTime SentAt, bool Direct, bool CountsForQuality)> _pingSentAt = [];
     private readonly Dictionary<string, DateTime> _punchReplyAt = [];
-    private readonly ulong[] _seenWindow = new ulong[1024 / 64];
+    private readonly ulong[] _seenWindow = new ulong[ReplayWords];
     private uint _outSeq;
     private uint _lastInSeq;
     private const int ReplayBits = 1024;
